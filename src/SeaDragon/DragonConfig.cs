@@ -22,7 +22,7 @@ namespace SeaDragon
     /// Each entry is null until Bind runs. The members below read the entries' Value on every call,
     /// so an edited value takes effect on the next call.
     /// </summary>
-    internal static class DragonConfig
+    internal static partial class DragonConfig
     {
         internal static ConfigEntry<bool> Enabled;
         internal static ConfigEntry<float> Health;

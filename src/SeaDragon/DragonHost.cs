@@ -23,7 +23,7 @@ namespace SeaDragon
 {
     // Жизненный цикл и главный цикл = серверная часть: полёт, пение, спавн пролёта,
     // события гибели, месть.
-    internal static class DragonHost
+    internal static partial class DragonHost
     {
         /// <summary>
         /// Sender identity given to chat lines that Speak sends to nearby players, so the line
@@ -522,7 +522,7 @@ namespace SeaDragon
                     t != null, t != null && t.Dead, t != null && t.Ship != null, ref since, s);
                 a.OffShipSince = since;
 
-                if (verdict != RevengeEnd.Continue)
+                if (verdict != RevengeEnd.None)
                 {
                     Plugin.Log.LogInfo("Морской дракон: месть " + a.TargetName + " окончена без победы — "
                         + DragonRules.EndText(verdict) + "; дракон улетает.");
@@ -985,7 +985,7 @@ namespace SeaDragon
                 // Otherwise the text gives the reason.
                 string gradual = DragonRules.NotGradualReason(a.Track, now, steps, fightSeconds);
                 // Judge folds confirmation, cheating, gradual damage, damage share against its
-                // threshold and the credited count into one verdict. Only Killed leads to Victory.
+                // threshold and the credited count into one verdict. Only Victory rewards the hunters.
                 KillVerdict verdict = DragonRules.Judge(confirmed, cheated, gradual == null,
                     share, DragonConfig.MinDamageShare.Value, hunters.Count);
 
@@ -1008,7 +1008,7 @@ namespace SeaDragon
                         ? string.Format(", не в зачёт (предел {0:0} м): {1}", credit, string.Join(", ", keptOut.ToArray()))
                         : "") + ".");
 
-                if (verdict != KillVerdict.Killed)
+                if (verdict != KillVerdict.Victory)
                 {
                     Plugin.Log.LogInfo("Морской дракон: месть " + a.TargetName + " — дракон убран без награды ("
                         + DragonRules.VerdictText(verdict) + ").");

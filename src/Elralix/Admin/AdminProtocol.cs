@@ -14,7 +14,7 @@ using System.Linq;
 namespace Elralix.Admin
 {
     // Общий язык аддонов Elralix для админских сообщений через RPC.
-    public static class AdminProtocol
+    public static partial class AdminProtocol
     {
         // Номер протокола RPC. Сравнивается точно.
         public const int Version = 1;
@@ -150,7 +150,7 @@ namespace Elralix.Admin
     // Реестр модулей на сервере: модуль регистрирует свои глаголы, ядро
     // выполняет запрос. Таблица хранится в данных AppDomain.CurrentDomain
     // под ключом, поэтому общая для всех сборок.
-    public sealed class AdminRegistry
+    public sealed partial class AdminRegistry
     {
         // Ключ таблицы в данных домена.
         public const string SharedKey = "elralix.Admin.v1";
@@ -294,7 +294,7 @@ namespace Elralix.Admin
     }
 
     // UI-блок ответа: первая строка Head, дальше строки «ключ=поле;поле».
-    public static class AdminUi
+    public static partial class AdminUi
     {
         public const string Verb = "ui", Head = "ui=1";
         // Ключи строк. Note — строка заметки. More — число строк, не

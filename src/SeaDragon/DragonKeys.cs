@@ -21,6 +21,7 @@ namespace SeaDragon
         internal static readonly int Exit = "elralix.SeaDragon.exit".GetStableHashCode();         // Vector3: точка ухода
         internal static readonly int Target = "elralix.SeaDragon.target".GetStableHashCode();   // Long: PlayerID игрока-цели
         internal static readonly int Tag = "elralix.SeaDragon.tag".GetStableHashCode();
+        internal static readonly int Visit = "elralix.SeaDragon.visit".GetStableHashCode();   // Int: 1 — визит к плоту
 
         // Утрата при смерти
         internal static readonly int Seized = "elralix.SeaDragon.seized".GetStableHashCode();              // Long: Ticks момента изъятия

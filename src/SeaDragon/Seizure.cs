@@ -351,8 +351,8 @@ namespace SeaDragon
 
             List<SeizedItem> tools = new List<SeizedItem>
             {
-                new SeizedItem { PrefabHash = "Wood".GetStableHashCode(), Stack = 10, X = 0, Y = 0 },
-                new SeizedItem { PrefabHash = "SwordIron".GetStableHashCode(), Quality = 2, X = 1, Y = 0, CrafterId = 1, CrafterName = "test", RewardId = "test_reward" }
+                new SeizedItem { Prefab = "Wood", PrefabHash = "Wood".GetStableHashCode(), Stack = 10, X = 0, Y = 0 },
+                new SeizedItem { Prefab = "SwordIron", PrefabHash = "SwordIron".GetStableHashCode(), Quality = 2, X = 1, Y = 0, CrafterId = 1, CrafterName = "test", RewardId = "test_reward" }
             };
             float ground = WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(x, z) : 0f;
             // Placed 1 m above the higher of the terrain and the water level, so it never spawns

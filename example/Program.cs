@@ -1,10 +1,10 @@
-// The host's part, and no more: a stand-in server world, the plug-in loaded as the loader does it
-// (Awake once, then Update every frame), and each command line handed over through the command file.
-// Usage: dotnet run --project example -- "dragon status" ["dragon flyby" ...]
+// The host's part, and no more: a stand-in server world (World.cs) with one player at sea on a
+// Karve, the plug-in loaded as the loader does it, and each line handed over as the host would:
+// "dragon <verb> ..." through the command file, "hit <damage>" as the player's strike on the dragon,
+// "wait <seconds>" as time passing.
+// Usage: dotnet run --project example -- "dragon status" ["dragon flyby" "hit 500" "wait 30" ...]
 using System;
 using System.IO;
-using System.Reflection;
-using BepInEx;
 using SeaDragon;
 using UnityEngine;
 
@@ -12,28 +12,16 @@ static class Program
 {
     static void Main(string[] args)
     {
-        Paths.ConfigPath = Path.Combine(Environment.CurrentDirectory, "world", "config");
-        new ZDOMan(1L);
-        new ZRoutedRpc(true);
-        ZNet.Start(true, "Example", new string[0]);
-        ZoneSystem.instance = new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
-        ObjectDB.instance = new GameObject("_ObjectDB").AddComponent<ObjectDB>();
-        Game.instance = new GameObject("_Game").AddComponent<Game>();
-        new GameObject("_ZNetScene").AddComponent<ZNetScene>();
-
-        Plugin plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
-        MethodInfo update = typeof(Plugin).GetMethod("Update", BindingFlags.Instance | BindingFlags.NonPublic);
-        string file = Path.Combine(Paths.ConfigPath, Plugin.Guid + ".command");
+        World world = World.Start(Path.Combine(Environment.CurrentDirectory, "world"));
+        ZNetPeer ragnar = world.Join("Ragnar", 7L, new Vector3(500f, 30f, 500f));
+        string file = Path.Combine(BepInEx.Paths.ConfigPath, Plugin.Guid + ".command");
         foreach (string line in args.Length > 0 ? args : new[] { "dragon status" })
         {
-            File.WriteAllText(file, line.StartsWith("dragon ") ? line.Substring(7) : line);
-            for (int frame = 0; frame < 3 && File.Exists(file); frame++)
-            {
-                Time.Skipped += 5.0;
-                ZNet.instance.AdvanceTime(5.0);
-                update.Invoke(plugin, null);
-                ZNetScene.instance.CreateDestroyObjects();
-            }
+            string[] words = line.Split(' ');
+            if (words[0] == "hit") world.Hit(ragnar, float.Parse(words[1]));
+            else if (words[0] == "wait") for (double s = 0; s < double.Parse(words[1]); s += 1.0) world.Step(1.0);
+            else File.WriteAllText(file, line.StartsWith("dragon ") ? line.Substring(7) : line);
+            for (int frame = 0; frame < 6 && (File.Exists(file) || frame < 2); frame++) world.Step(1.0);
         }
         foreach (string shown in Shown.Lines) Console.WriteLine(shown);
     }

@@ -69,7 +69,7 @@ public class ZDOMan
     public static ZDOMan instance;
     private static long _session;
     private readonly Dictionary<ZDOID, ZDO> _objects = new Dictionary<ZDOID, ZDO>();
-    private readonly List<ZDOID> m_deadZDOs = new List<ZDOID>();
+    private readonly Dictionary<ZDOID, long> m_deadZDOs = new Dictionary<ZDOID, long>();
     private uint _next;
     public Action<ZDO> m_onZDODestroyed;
 
@@ -92,7 +92,6 @@ public class ZDOMan
     public void DestroyZDO(ZDO zdo)
     {
         if (zdo == null || !_objects.ContainsKey(zdo.m_uid)) return;
-        m_deadZDOs.Add(zdo.m_uid);
         HandleDestroyedZDO(zdo.m_uid);
     }
 
@@ -103,7 +102,6 @@ public class ZDOMan
         if (!_objects.TryGetValue(uid, out ZDO zdo)) return;
         m_onZDODestroyed?.Invoke(zdo);
         _objects.Remove(uid);
-        m_deadZDOs.Remove(uid);
     }
 
     // Fills the list with the objects of one prefab; true when the whole world has been looked at.
@@ -127,14 +125,14 @@ public class ZDOMan
         }
     }
 
-    internal IEnumerable<ZDO> All => _objects.Values.ToList();
+    public IEnumerable<ZDO> All => _objects.Values.ToList();
 }
 
 public class ZRpc
 {
     private readonly Dictionary<int, Action<ZRpc, ZPackage>> _handlers = new Dictionary<int, Action<ZRpc, ZPackage>>();
     // The other end of the connection, which receives what this end invokes.
-    internal ZRpc Remote;
+    public ZRpc Remote;
 
     public void Register(string name, Action<ZRpc, ZPackage> handler) { _handlers[name.GetStableHashCode()] = handler; }
     public void Register<T>(string name, Action<ZRpc, T> handler) { _handlers[name.GetStableHashCode()] = (rpc, pkg) => handler(rpc, (T)Read(pkg, typeof(T))); }

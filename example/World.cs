@@ -22,10 +22,10 @@ public sealed class World
         Paths.ConfigPath = Path.Combine(folder, "config");
         Directory.CreateDirectory(Paths.ConfigPath);
         // The dragon is off by default; the server owner switches it on in the settings file.
-        File.WriteAllText(Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg"), "[General]\nEnabled = true\n");
+        File.WriteAllText(Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg"), "[General]\nEnabled = true\n[Rewards]\nMinFightSeconds = 0\n");
         new ZDOMan(1L);
         new ZRoutedRpc(true);
-        ZNet.Start(true, "Example", new[] { "host-admin" });
+        ZNet.Start(true, "Example", new[] { "Ragnar" });
         ZoneSystem.instance = new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
         Game.instance = new GameObject("_Game").AddComponent<Game>();
 

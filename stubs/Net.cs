@@ -167,6 +167,7 @@ public class ZRpc
                 case ZDOID id: pkg.Write(id); break;
                 case Vector3 v: pkg.Write(v); break;
                 case Quaternion q: pkg.Write(q); break;
+                case UserInfo u: pkg.Write(u.Name); pkg.Write(u.UserId.ToString()); break;
                 default: throw new ArgumentException("тип параметра RPC не поддержан: " + p?.GetType());
             }
         }

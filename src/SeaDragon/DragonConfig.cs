@@ -61,6 +61,8 @@ namespace SeaDragon
         /// <summary>
         /// Range-limited float marked admin-only through Jotunn's ConfigurationManagerAttributes.
         /// It is used for the dragon's health, its flight shape and the raft visit geometry.
+        /// Float entry with a range and IsAdminOnly, which Jotunn treats as server-controlled and
+        /// sends to clients.
         /// </summary>
         private static ConfigEntry<float> Synced(ConfigFile cfg, string section, string key, float value,
             float min, float max, string text)
@@ -71,6 +73,7 @@ namespace SeaDragon
         }
 
         /// <summary>
+        /// Float entry with a range only, with no admin flag.
         /// Same range limit but without the admin-only attribute. It is used for the Flyby, Revenge
         /// and Rewards timers, chances and distances.
         /// </summary>
@@ -84,6 +87,8 @@ namespace SeaDragon
         {
             // Bound without a ConfigDescription, so unlike the Dragon entries it carries no
             // admin-only attribute.
+            // A plain bind with no range or attributes. The prefab stays registered even when this
+            // is false.
             Enabled = cfg.Bind("General", "Enabled", false,
                 "Сервер устраивает пролёты дракона и месть (читает сервер). false — новых драконов нет, живой убирается; префаб регистрируется всегда, иначе игра удалит уже созданного. " +
                 "Админ-команды dragon работают и при false, кроме flyby/revenge.");
@@ -101,6 +106,7 @@ namespace SeaDragon
                 "Мстящий дракон летит к обидчику сам и включает ванильный бой ближе этого расстояния, м (плевок бьёт на 5–25 м).");
             // Admin-only, but it has no value range, so its Prefab:min:max:chance format is not
             // checked here.
+            // Drops is only stored here. Entries are Prefab:min:max:chance, separated by commas.
             Drops = cfg.Bind("Dragon", "Drops", "TrophySeaDragon:1:1:1,DragonTear:3:3:1",
                 new ConfigDescription("Добыча мстящего дракона: Префаб:мин:макс:шанс через запятую (TrophySeaDragon — трофей «Голова ледяной вдовы»). Мирный дракон не роняет ничего (иначе — ферма слёз Модер).",
                     null, new ConfigurationManagerAttributes { IsAdminOnly = true }));
@@ -108,6 +114,8 @@ namespace SeaDragon
                 "Как часто сервер пробует устроить пролёт, мин реального времени.");
             // Chance applies once per check. With CheckMinutes 60 and Chance 0.5, a flyby comes on
             // average every two hours while a candidate is at sea.
+            // With the defaults, a 60-minute check and a 0.5 chance give one flyby per two hours
+            // on average, and only while a ship qualifies.
             Chance = Server(cfg, "Flyby", "Chance", 0.5f, 0f, 1f,
                 "Шанс пролёта на каждой проверке, если в открытом океане есть игрок на корабле (0.5 — в среднем раз в два часа).");
             ApproachDistance = Server(cfg, "Flyby", "ApproachDistance", 150f, 60f, 400f,
@@ -120,6 +128,8 @@ namespace SeaDragon
                 "Открытый океан: биом Ocean, не воды Пепельных земель и Дальнего Севера, глубина по генератору не меньше стольких м под кораблём и в 20 м вокруг.");
             GlideSpeed = Server(cfg, "Flyby", "GlideSpeed", 12f, 2f, 40f,
                 "Скорость, м/с, с которой сервер сам ведёт дракона, пока им не владеет ни один клиент (дальше ~100 м от игроков). Своим ИИ дракон летит 10–20 м/с.");
+            // Defaults of 10 and 20 put the revenge delay somewhere between 10 and 20 minutes
+            // after the hit.
             DelayMinMinutes = Server(cfg, "Revenge", "DelayMinMinutes", 10f, 0f, 1440f,
                 "Месть приходит не раньше стольких минут после удара.");
             // Each delay bound has its own 0–1440 range, and Bind does not compare the two with
@@ -148,12 +158,17 @@ namespace SeaDragon
                     null, new ConfigurationManagerAttributes { IsAdminOnly = true }));
             // No range or attribute. Describe reports how many ids DragonRules.Pool extracts from
             // this string.
+            // A string of ids with no range. Empty means no extra reward. Describe counts the
+            // entries through DragonRules.Pool.
             RewardPool = cfg.Bind("Rewards", "RewardPool", "",
                 "Награды Event Rewards каждому ударившему мстящего дракона (отметки атакующих), id через запятую. Высший пул, как [Tier8] RewardPool «Охоты за головами»: ивент крайне сложный (решение пользователя 2026-11-27). Пусто — без награды Event Rewards.");
             // Int range 0–10 and no admin-only attribute, so 0 is an allowed value.
+            // An integer range of 0–10 per participant.
             RewardCount = cfg.Bind("Rewards", "RewardCount", 4,
                 new ConfigDescription("Сколько наград из пула получает каждый участник (по умолчанию 4); у одного участника без повторов, пока хватает пула.",
                     new AcceptableValueRange<int>(0, 10)));
+            // At the default 3000 health, a share of 0.5 means the server must have seen the
+            // dragon at 1500 or below.
             MinDamageShare = Server(cfg, "Rewards", "MinDamageShare", 0.5f, 0f, 1f,
                 "Победа над мстящим драконом засчитывается, только если сервер видел, что дракон потерял не меньше такой доли здоровья (по последнему здоровью в объекте; 0 — без этой проверки). " +
                 "Кроме неё нужна подтверждённая смерть: отчёт клиента-владельца о гибели или нулевое здоровье. Удаление объекта без смерти (модифицированный клиент) — уборка без награды.");
@@ -161,6 +176,8 @@ namespace SeaDragon
                 "Награду и запись в летописи получают ударившие, которые в момент смерти дракона в игре, живы и не дальше стольких м по горизонтали от него; 0 — без предела расстояния.");
             // Int range 0–100 with no admin-only attribute, unlike the float reward entries, which
             // are limited by Server.
+            // Each new lowest health value counts as one step, so a single jump to 0 counts once
+            // against the default of 3.
             MinHealthSteps = cfg.Bind("Rewards", "MinHealthSteps", 3,
                 new ConfigDescription("Победа засчитывается, только если сервер в своей копии объекта видел, как здоровье дракона снижалось хотя бы столько раз (каждое новое наименьшее значение; сервер получает данные владельца примерно 20 раз в секунду). " +
                     "Одна запись «0» (killall, подделка) — одно снижение. 0 — без этой проверки.",
@@ -183,6 +200,8 @@ namespace SeaDragon
         /// <summary>
         /// Built from the current values on each call. While ZoneSystem.instance is not yet set, a
         /// fixed fallback water level replaces the world's.
+        /// Reads the current values at each call. A fixed 30 stands in for the water level while
+        /// ZoneSystem.instance is null.
         /// </summary>
         internal static FlightNumbers Flight()
         {
@@ -216,6 +235,8 @@ namespace SeaDragon
         /// <summary>
         /// Copies only the server-side timing and chance values. Flight geometry goes through
         /// Flight instead, and reward entries are not part of this bundle.
+        /// Copies the current timing values, so a changed setting reaches only settings built after
+        /// the change.
         /// </summary>
         internal static DragonSettings Settings()
         {
@@ -241,6 +262,8 @@ namespace SeaDragon
         /// </summary>
         internal static string Describe()
         {
+            // The numbers use the current culture's formats. "P0" shows 0.5 as 50 percent, with
+            // the sign placed by that culture.
             return $"Enabled={Enabled.Value}, проверка каждые {CheckMinutes.Value:0.#} мин, шанс {Chance.Value:0.##}, здоровье {Health.Value:0}, "
                 + $"месть через {DelayMinMinutes.Value:0.#}–{DelayMaxMinutes.Value:0.#} мин, потеря инвентаря от мести {LoseInventoryOnDeath.Value}, наград в пуле {DragonRules.Pool(RewardPool.Value).Length}, "
                 + $"зачёт: урон ≥ {MinDamageShare.Value:P0}, снижений здоровья ≥ {MinHealthSteps.Value}, бой ≥ {MinFightSeconds.Value:0.#} с, "

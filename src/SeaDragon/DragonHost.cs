@@ -145,6 +145,7 @@ namespace SeaDragon
         }
 
         // Мир на сервере, и наши списки живы. Без этого Tick просто выходит.
+        /// True only on a server where all the game singletons this class uses exist.
         internal static bool Ready
         {
             get
@@ -161,6 +162,8 @@ namespace SeaDragon
         /// Order per call: hook destruction, load state, sweep leftovers, register peers, tick
         /// seizure, glide the live dragon, then run the gated Logic step. An exception anywhere is
         /// logged, and the gated step is delayed 10 s instead of retrying every call.
+        /// Called every frame. It hooks destruction events, loads the state, sweeps old dragons,
+        /// glides the dragon and runs the once-per-second logic.
         /// </summary>
         internal static void Tick()
         {
@@ -175,6 +178,8 @@ namespace SeaDragon
                 // handler was attached before this flag was set.
                 if (!_hooked)
                 {
+                    // Detaching before attaching keeps OnDestroyed from being attached twice to
+                    // the same event.
                     ZDOMan.instance.m_onZDODestroyed -= OnDestroyed;
                     ZDOMan.instance.m_onZDODestroyed += OnDestroyed;
                     _hooked = true;
@@ -224,6 +229,8 @@ namespace SeaDragon
             catch (Exception ex)
             {
                 Plugin.Log.LogError("Морской дракон: " + ex);
+                // After an error, Logic waits 10 s so a repeating failure does not flood the log.
+                // Glide still runs every frame because it is called before the tick gate.
                 _nextTick = Time.realtimeSinceStartup + 10f;
             }
         }
@@ -259,6 +266,8 @@ namespace SeaDragon
             double now = Now;
             // The loaded next-check time goes through DragonRules.Sane against the current clock
             // and settings, and the result is saved straight away.
+            // NextCheckAt is passed through Sane on load and saved straight away, so the corrected
+            // value is what persists.
             _state.NextCheckAt = DragonRules.Sane(now, _state.NextCheckAt, DragonConfig.Settings());
             Save();
             Plugin.Log.LogInfo("Морской дракон: состояние " + System.IO.Path.GetFileName(_path)
@@ -371,6 +380,7 @@ namespace SeaDragon
             List<PlayerInfo> players = Players();
 
             // Сначала месть.
+            // 1) месть по сроку — первому подходящему игроку на корабле в открытом океане.
             foreach (RevengeMark mark in DragonRules.Due(_state, now))
             {
                 // Due marks whose player is offline are skipped and stay. The first online player
@@ -853,6 +863,9 @@ namespace SeaDragon
         {
             // The uid is added to the silent set before destruction, for OnDestroyed to consume.
             // Taking ownership first lets the server destroy the object.
+            // The uid goes into the silent set before the destroy call, because OnDestroyed treats
+            // only uids found in that set as server removals. The server also takes ownership of
+            // the object before destroying it.
             SilentRemovePatch.Silent.Add(zdo.m_uid);
             zdo.SetOwner(ZDOMan.GetSessionID());
             ZDOMan.instance.DestroyZDO(zdo);
@@ -1086,6 +1099,7 @@ namespace SeaDragon
             // The pool is parsed from the setting, and the count is held to 0..10: a setting of 15
             // gives 10. An empty pool or zero count grants nothing and returns false.
             string[] pool = DragonRules.Pool(DragonConfig.RewardPool.Value);
+            // Between 0 and 10 items are given per hunter.
             int count = Mathf.Clamp(DragonConfig.RewardCount.Value, 0, 10);
             if (pool.Length == 0 || count == 0)
             {
@@ -1096,6 +1110,8 @@ namespace SeaDragon
 
             // The reward queue is looked up by type name once. If it is missing, every later
             // reward logs an error and returns false, with no new lookup.
+            // The Event Rewards method is looked up only on the first reward. A null result is
+            // kept for the rest of the process.
             if (!_enqueueChecked)
             {
                 _enqueueChecked = true;
@@ -1150,6 +1166,7 @@ namespace SeaDragon
                 a.Track = new HealthTrack(a.MaxHealth);
             }
 
+            // NaN is passed when the object has no health value.
             a.Track.Observe(zdo.GetFloat(ZDOVars.s_health, float.NaN), Now);
         }
 
@@ -1351,6 +1368,7 @@ namespace SeaDragon
 
         // Отчёт о гибели от клиента-владельца дракона. Имена ударивших из отчёта только
         // записываются в журнал; зачёт идёт по отметкам ZDO, которые видит сервер.
+        /// <summary>Отчёт о гибели от владельца; список ударивших в нём не учитывается.</summary>
         internal static void OnDeathReport(long sender, string senderName, ZPackage pkg)
         {
             // A report is accepted only when the version is 1, it names the tracked dragon, the
@@ -1391,8 +1409,11 @@ namespace SeaDragon
             // then stays set. The names are logged against the server's strikers and never
             // credited.
             Observe(a, zdo);
+            // ReportAt feeds DeathConfirmed, which is checked against DeathReportSeconds (10 s)
+            // when the object is destroyed.
             a.ReportAt = Now;
             a.ReportBy = senderName;
+            // The cheat flag is sticky: a later clean report cannot clear an earlier cheated one.
             a.ReportCheated = a.ReportCheated || cheated;
 
             string[] unknown = names.Where(n => !a.Strikers.ContainsKey(n)).OrderBy(n => n, StringComparer.Ordinal).ToArray();
@@ -1414,8 +1435,11 @@ namespace SeaDragon
             if (a == null || a.Kind != DragonMode.Revenge || a.Revoked || peer == null
                 || peer.m_rpc == null || Time.realtimeSinceStartup < a.NextConfirm)
                 return;
+            // The confirmation is re-sent every 5 s while the revenge runs, so a reconnected
+            // client receives it again.
             a.NextConfirm = Time.realtimeSinceStartup + 5f;
             Send(peer, a.Uid, a.TargetId);
+            // A log line is written only when the confirming peer changes.
             if (a.ConfirmPeer != peer.m_uid)
             {
                 Plugin.Log.LogInfo(string.Format("Морской дракон: {0} — подтверждение мести {1} отправлено", a.TargetName, a.Uid)
@@ -1431,8 +1455,11 @@ namespace SeaDragon
             // Ends a revenge once. It records the ended dragon for later loss reports, closes the
             // seizure record and sends the target a confirmation with no dragon id. Non-revenge
             // and null arguments are ignored.
+            // Revoke acts once per revenge dragon. Repeat calls and calls for flybys do nothing.
             if (a == null || a.Kind != DragonMode.Revenge || a.Revoked) return;
             a.Revoked = true;
+            // The ended dragon, its target and the end time are kept for RevengeDoubt after the
+            // active state is gone.
             _endedUid = a.Uid;
             _endedTarget = a.TargetId;
             _endedAt = Now;
@@ -1459,6 +1486,7 @@ namespace SeaDragon
         private static void Send(ZNetPeer peer, ZDOID dragon, long target)
         {
             ZPackage pkg = new ZPackage();
+            // The package layout is: version 1, then the dragon id, then the target player id.
             pkg.Write(1);
             pkg.Write(dragon);
             pkg.Write(target);
@@ -1678,6 +1706,8 @@ namespace SeaDragon
 
             // The start is recorded in state through DragonRules.Started and saved before tracking
             // begins.
+            // The revenge start is recorded and saved before the dragon becomes active, so the
+            // cooldown holds even after a restart.
             DragonRules.Started(_state, p.Id, now);
             Save();
 
@@ -1762,6 +1792,8 @@ namespace SeaDragon
                 return false;
             }
 
+            // Eight probes sit 20 m out, every 45 degrees, and every one must be deep enough. For
+            // example, i = 2 is 90 degrees and probes (x, z + 20).
             for (int i = 0; i < 8; i++)
             {
                 // Samples lie at 45° steps: i = 2 checks (x, z + 20), and i = 4 checks (x − 20,
@@ -1895,6 +1927,7 @@ namespace SeaDragon
         private static PlayerInfo Named(List<PlayerInfo> players, string who)
         {
             // Player names match after trimming and ignoring case, and the first match wins.
+            // Names match case-insensitively after trimming, and the first match is used.
             return players.FirstOrDefault(p => string.Equals(p.Name, (who ?? "").Trim(), StringComparison.OrdinalIgnoreCase));
         }
 
@@ -1935,6 +1968,7 @@ namespace SeaDragon
 
             // The cooldown is cleared either way. Without "now", any mark is replaced by one
             // already due, and it fires at the first step the player is on a ship in open ocean.
+            // The target's revenge cooldown is cleared before either path.
             _state.LastRevenge.Remove(p.Id);
 
             if (urgent)
@@ -1947,6 +1981,7 @@ namespace SeaDragon
                 return SpawnRevenge(now, p, "команда администратора");
             }
 
+            // Any existing mark for the player is replaced by one that is due now.
             _state.Marks.RemoveAll(m => m.PlayerId == p.Id);
             _state.Marks.Add(new RevengeMark { PlayerId = p.Id, Name = p.Name, OffendedAt = now, DueAt = now });
             Save();
@@ -1958,6 +1993,8 @@ namespace SeaDragon
             float x, z;
             // Coordinates are parsed with invariant culture, so "12.5" works on any locale. The
             // test dragon is anchored at water level and kept even with nobody near.
+            // Parsing uses the invariant culture, so "12.5" parses whatever the server's locale
+            // is.
             if (args.Count < 2 || !float.TryParse(args[0], NumberStyles.Float, CultureInfo.InvariantCulture, out x)
                 || !float.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out z))
             {

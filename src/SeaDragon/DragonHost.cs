@@ -204,6 +204,8 @@ namespace SeaDragon
                 // Step in seconds since the previous call, capped at 2. Calls at 10.0 and 10.5
                 // give 0.5. A 5 s stall gives 2, so the dragon does not jump far. The first call
                 // gives 0, so Glide only records health.
+                // dt is capped at 2 s, so a long stall cannot make the dragon jump. On the first
+                // frame dt is 0, and Glide only observes health.
                 float dt = _lastFrame > 0f
                     ? Mathf.Min(2f, frame - _lastFrame)
                     : 0f;
@@ -211,6 +213,7 @@ namespace SeaDragon
 
                 // Gliding happens before the once-per-second gate, so movement is as smooth as the
                 // call rate allows.
+                // Gliding runs every frame. Logic runs at most once per TickSeconds.
                 if (_active != null)
                 {
                     Glide(dt);
@@ -298,10 +301,13 @@ namespace SeaDragon
         //
 
         // Один раз за сессию: все драконы, пережившие перезапуск, убираются.
+        /// <summary>После загрузки мира убирает оставшихся драконов.</summary>
         private static void BootSweep()
         {
             // With zero objects the world data is not loaded yet. Returning without setting
             // _booted makes the sweep retry on later Ticks until objects exist.
+            // An object count of zero means the world is not loaded yet. The sweep waits for that
+            // and then runs only once per process.
             if (_booted || ZDOMan.instance.NrOfObjects() == 0)
             {
                 return;
@@ -364,6 +370,8 @@ namespace SeaDragon
 
             // While a dragon exists nothing new spawns, and Watch runs even with the add-on
             // disabled, so it can remove that dragon.
+            // While a dragon exists, no other dragon can spawn. Only its watch logic runs, and it
+            // runs even when disabled so that the dragon can be removed.
             if (_active != null)
             {
                 Watch(now, settings);
@@ -401,6 +409,7 @@ namespace SeaDragon
                 }
             }
 
+            // 2) случайная проверка пролёта над кораблём в открытом океане.
             // Flyby rolls happen only when the saved next-check time is reached.
             if (!DragonRules.CheckDue(now, _state.NextCheckAt))
             {
@@ -457,6 +466,7 @@ namespace SeaDragon
         // ---- наблюдение за живым драконом ----
         //
 
+        /// Per-second rules for the live dragon: removal, leaving, the revenge verdict and pings.
         private static void Watch(double now, DragonSettings s)
         {
             // Runs once per Logic step for the live dragon. It handles its disappearance, the
@@ -466,6 +476,8 @@ namespace SeaDragon
             ZDO zdo = ZDOMan.instance.GetZDO(a.Uid);
             if (zdo == null)
             {
+                // The object vanished without passing through OnDestroyed, so the state is cleared
+                // here and client damage is revoked.
                 // The object is gone without OnDestroyed clearing _active first. Tracking just
                 // stops and any revenge is revoked, with no marks or rewards.
                 Plugin.Log.LogInfo("Морской дракон: " + a.Tag + " пропал из мира.");
@@ -492,6 +504,8 @@ namespace SeaDragon
             // Никого рядом — уходит сам, чтобы не висеть за игроком вечно.
             if (!a.TestPoint && !players.Any(p => Utils.DistanceXZ(p.Pos, pos) <= RemoveIfNobodyMeters))
             {
+                // A test-point dragon is never removed for lack of players. Any other dragon is
+                // removed when no player is within 600 m on the XZ plane.
                 // Applies to dragons spawned over a player. A dragon from the admin test point
                 // stays even with nobody near.
                 End(zdo, string.Format("рядом нет игроков ({0:0} м)", RemoveIfNobodyMeters));
@@ -507,12 +521,16 @@ namespace SeaDragon
                 {
                     // Refreshes the seizure record with the target's current peer, since a
                     // reconnect gives the target a new peer id.
+                    // The target's current peer is handed to Seizure on every tick, so a reconnect
+                    // under a new peer uid is followed.
                     Seizure.Revenges.Peer(Loss.Ref(a.Uid), t.Peer.m_uid);
                 }
 
                 // A leave has been ordered, but the object is still in revenge mode, for example
                 // while a client owner has not reacted. The order is repeated until LeaveExpired
                 // removes the dragon outright.
+                // Once a revenge dragon has been told to leave, it only repeats the leave order
+                // until LeaveExpired removes it.
                 if (a.LeftAt > 0.0)
                 {
                     if (DragonRules.LeaveExpired(now, a.LeftAt, s))
@@ -532,6 +550,7 @@ namespace SeaDragon
                     t != null, t != null && t.Dead, t != null && t.Ship != null, ref since, s);
                 a.OffShipSince = since;
 
+                // The default RevengeEnd value means the fight goes on.
                 if (verdict != RevengeEnd.None)
                 {
                     Plugin.Log.LogInfo("Морской дракон: месть " + a.TargetName + " окончена без победы — "
@@ -557,6 +576,7 @@ namespace SeaDragon
 
                 // A PingSeconds of zero or less turns pings off. Otherwise they go to the target
                 // at that real-time interval.
+                // A PingSeconds value of 0 or less turns pings off.
                 if (t != null && DragonConfig.PingSeconds.Value > 0f && Time.realtimeSinceStartup >= a.NextPing)
                 {
                     a.NextPing = Time.realtimeSinceStartup + DragonConfig.PingSeconds.Value;
@@ -569,6 +589,7 @@ namespace SeaDragon
             }
             else
             {
+                // Пролёт, по которому ударили, улетает к своему якорю.
                 // A peaceful flyby that has been struck, or flagged aggravated, is sent away
                 // toward its anchor. OrderLeave is called on each step while this holds, and it
                 // limits repeated RPCs itself.
@@ -580,6 +601,8 @@ namespace SeaDragon
 
             // The object reached Leaving mode through a client owner or OrderLeave. LeftAt is
             // recorded once, so the leave timeout counts from here.
+            // A Leaving mode written by the owning client is noticed here, and the leave timer
+            // starts from this tick if it has not started yet.
             if (mode == DragonMode.Leaving && a.LeftAt <= 0.0)
             {
                 a.LeftAt = now;
@@ -613,6 +636,8 @@ namespace SeaDragon
 
             // Kind is fixed at spawn, so a flyby that has switched to Leaving is still limited by
             // the flyby time cap.
+            // The flyby time limit goes by the spawn kind, not the current mode, so it still
+            // applies after the dragon switches to leaving.
             if (a.Kind == DragonMode.Flyby && DragonRules.FlybyExpired(now, a.StartedAt, s))
             {
                 End(zdo, string.Format("предел пролёта {0:0} с", s.FlybySeconds));
@@ -637,6 +662,8 @@ namespace SeaDragon
         {
             foreach (PlayerInfo p in players)
             {
+                // Each striker is recorded once per dragon, keyed by name. Players whose id is
+                // still 0 are skipped. The flag key is s_attackers followed by the player name.
                 // Players with id 0, names already handled in either set and players without the
                 // flag on this dragon are skipped. This makes the pass repeatable every step.
                 if (p.Id == 0L || a.Strikers.ContainsKey(p.Name) || a.RaftStrikers.Contains(p.Name)

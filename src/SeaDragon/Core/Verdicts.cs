@@ -15,6 +15,9 @@ namespace SeaDragon.Core
     /// <summary>Чем кончилась месть; None — месть идёт.</summary>
     public enum RevengeEnd { None = 0, LeftShip, OffenderDead, OffenderGone, TimeOut }
 
-    /// <summary>Что делать с вещами погибшего (LossRules.OnDeath).</summary>
-    public enum LossVerdict { Lose, Seize, Disabled, NotConfirmed, NotRevenge, NotTarget, NotWidow, TooFar }
+    /// <summary>
+    /// Что делать с вещами погибшего (LossRules.OnDeath). Lose and Seize are one verdict: the
+    /// confirmed target's items are seized into the tombstone.
+    /// </summary>
+    public enum LossVerdict { Lose, Seize = Lose, Disabled, NotConfirmed, NotRevenge, NotTarget, NotWidow, TooFar }
 }

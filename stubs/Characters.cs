@@ -91,11 +91,12 @@ public class Player : Humanoid
         if (!s_players.Contains(this)) s_players.Add(this);
     }
 
-    // Death: the inventory goes into a tombstone where the player fell.
+    // Death: the inventory goes into a tombstone where the player fell, and the map marks the spot.
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void OnDeath()
     {
         Zdo?.Set(ZDOVars.s_dead, true);
+        Minimap.instance?.AddPin(transform.position, Minimap.PinType.Death, m_playerName);
         if (m_tombstone != null && m_inventory.NrOfItems() > 0)
         {
             GameObject grave = Object.Instantiate(m_tombstone, GetCenterPoint(), transform.rotation);
@@ -297,6 +298,7 @@ public class CharacterDrop : MonoBehaviour
     {
         Dropped.Clear();
         foreach (KeyValuePair<GameObject, int> d in GenerateDropList()) Dropped.Add(new KeyValuePair<string, int>(d.Key.name, d.Value));
+        if (Dropped.Count > 0) Shown.Lines.Add("[добыча] " + string.Join(", ", Dropped.Select(d => d.Key + " x" + d.Value)));
     }
 }
 
@@ -346,9 +348,31 @@ public class Chat : MonoBehaviour
     public static Chat instance;
     public class WorldTextInstance { public long m_talkerID; public string m_text = "", m_name = ""; public Talker.Type m_type; public TMPro.TMP_Text m_textMeshField; }
     public List<WorldTextInstance> WorldTexts = new List<WorldTextInstance>();
+
+    private void Awake()
+    {
+        instance = this;
+        ZRoutedRpc.instance.Register("ChatMessage", (long sender, ZPackage p) =>
+        {
+            Vector3 at = p.ReadVector3();
+            Talker.Type type = (Talker.Type)p.ReadInt();
+            UserInfo user = new UserInfo { Name = p.ReadString(), UserId = new Splatform.PlatformUserID(p.ReadString()) };
+            AddInworldText(null, sender, at, type, user, p.ReadString());
+            WorldTextInstance w = WorldTexts.First(t => t.m_talkerID == sender);
+            Shown.Lines.Add("[чат " + type + "] " + w.m_textMeshField.text);
+        });
+    }
+
+    // The sender's text over the world; a ping shows only the label PING.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void AddInworldText(GameObject go, long senderID, Vector3 position, Talker.Type type, UserInfo user, string text)
     {
-        Shown.Lines.Add("[чат " + type + "] " + user.Name + ": " + text);
+        WorldTextInstance w = WorldTexts.FirstOrDefault(t => t.m_talkerID == senderID);
+        if (w == null) WorldTexts.Add(w = new WorldTextInstance { m_talkerID = senderID, m_textMeshField = new TMPro.TMP_Text() });
+        w.m_name = user.Name;
+        w.m_type = type;
+        w.m_text = type == Talker.Type.Ping ? "PING" : text;
+        w.m_textMeshField.text = w.m_name + ": " + w.m_text;
     }
 }
 
@@ -374,8 +398,14 @@ public class Minimap : MonoBehaviour
     public enum PinType { Icon0, Death = 4 }
     public class PinData { public PinType m_type; public Vector3 m_pos; public string m_name = ""; }
     private List<PinData> m_pins = new List<PinData>();
-    public void RemovePin(PinData pin) { m_pins.Remove(pin); }
-    public PinData AddPin(Vector3 pos, PinType type, string name) { PinData p = new PinData { m_pos = pos, m_type = type, m_name = name }; m_pins.Add(p); return p; }
+    public void RemovePin(PinData pin) { if (m_pins.Remove(pin)) Shown.Lines.Add("[карта] метка " + pin.m_type + " " + pin.m_name + " снята"); }
+    public PinData AddPin(Vector3 pos, PinType type, string name)
+    {
+        PinData p = new PinData { m_pos = pos, m_type = type, m_name = name };
+        m_pins.Add(p);
+        Shown.Lines.Add("[карта] метка " + type + " " + name + " в " + pos);
+        return p;
+    }
 }
 
 public class SimulationDistance

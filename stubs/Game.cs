@@ -24,7 +24,7 @@ public class ZNetView : MonoBehaviour
     }
 
     public ZDO GetZDO() => _zdo;
-    public void Register(string name, Action<long> f) { ZRoutedRpc.instance.Register<int>(name, (s, _) => f(s)); }
+    public void Register(string name, Action<long> f) { ZRoutedRpc.instance.Register(name, (long s, ZPackage _) => f(s)); }
     public bool IsValid() => _zdo != null && _zdo.IsValid();
     public bool IsOwner() => IsValid() && _zdo.IsOwner();
     public void ClaimOwnership() { _zdo?.SetOwner(ZDOMan.GetSessionID()); }

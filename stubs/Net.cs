@@ -79,9 +79,12 @@ public class ZDOMan
     public int NrOfObjects() => _objects.Count;
     public ZDO GetZDO(ZDOID id) => id.IsNone() ? null : _objects.TryGetValue(id, out ZDO z) ? z : null;
 
-    public ZDO CreateNewZDO(Vector3 position, int prefabHash)
+    public ZDO CreateNewZDO(Vector3 position, int prefabHash) => CreateNewZDO(new ZDOID(_session, ++_next), position, prefabHash);
+
+    // An object under the id another peer gave it, as it arrives from that peer; this peer owns it.
+    public ZDO CreateNewZDO(ZDOID uid, Vector3 position, int prefabHash)
     {
-        ZDO zdo = new ZDO { m_uid = new ZDOID(_session, ++_next) };
+        ZDO zdo = new ZDO { m_uid = uid };
         zdo.SetPosition(position);
         zdo.SetPrefab(prefabHash);
         zdo.SetOwner(_session);
@@ -133,20 +136,22 @@ public class ZRpc
     private readonly Dictionary<int, Action<ZRpc, ZPackage>> _handlers = new Dictionary<int, Action<ZRpc, ZPackage>>();
     // The other end of the connection, which receives what this end invokes.
     public ZRpc Remote;
+    // Every call that arrived at this end, by method name and call data, so a host can show it.
+    public readonly List<KeyValuePair<string, byte[]>> Received = new List<KeyValuePair<string, byte[]>>();
 
-    public void Register(string name, Action<ZRpc, ZPackage> handler) { _handlers[name.GetStableHashCode()] = handler; }
     public void Register<T>(string name, Action<ZRpc, T> handler) { _handlers[name.GetStableHashCode()] = (rpc, pkg) => handler(rpc, (T)Read(pkg, typeof(T))); }
 
     public void Invoke(string method, params object[] parameters)
     {
         ZPackage pkg = new ZPackage();
         Serialize(parameters, ref pkg);
-        Remote?.Receive(method.GetStableHashCode(), new ZPackage(pkg.GetArray()));
+        Remote?.Receive(method, pkg.GetArray());
     }
 
-    private void Receive(int hash, ZPackage pkg)
+    private void Receive(string method, byte[] data)
     {
-        if (_handlers.TryGetValue(hash, out Action<ZRpc, ZPackage> handler)) handler(this, pkg);
+        Received.Add(new KeyValuePair<string, byte[]>(method, data));
+        if (_handlers.TryGetValue(method.GetStableHashCode(), out Action<ZRpc, ZPackage> handler)) handler(this, new ZPackage(data));
     }
 
     public static void Serialize(object[] parameters, ref ZPackage pkg)
@@ -228,6 +233,23 @@ public class ZRoutedRpc
             pkg.Write(m_msgID); pkg.Write(m_senderPeerID); pkg.Write(m_targetPeerID);
             pkg.Write(m_targetZDO); pkg.Write(m_methodHash); pkg.Write(m_parameters);
         }
+
+        public void Deserialize(ZPackage pkg)
+        {
+            m_msgID = pkg.ReadLong(); m_senderPeerID = pkg.ReadLong(); m_targetPeerID = pkg.ReadLong();
+            m_targetZDO = pkg.ReadZDOID(); m_methodHash = pkg.ReadInt(); m_parameters = pkg.ReadPackage();
+        }
+    }
+
+    // Routed calls travel over each peer's connection in an envelope, "RoutedRPC".
+    public void AddPeer(ZNetPeer peer)
+    {
+        peer.m_rpc.Register<ZPackage>("RoutedRPC", (rpc, pkg) =>
+        {
+            RoutedRPCData data = new RoutedRPCData();
+            data.Deserialize(pkg);
+            Deliver(data.m_senderPeerID, data.m_methodHash, data.m_parameters);
+        });
     }
 
     public void Register(string name, Action<long, ZPackage> f) { _methods[name.GetStableHashCode()] = f; }
@@ -242,15 +264,20 @@ public class ZRoutedRpc
     {
         ZPackage pkg = new ZPackage();
         ZRpc.Serialize(parameters, ref pkg);
-        Sent.Add(new RoutedRPCData { m_senderPeerID = ZDOMan.GetSessionID(), m_targetPeerID = target, m_targetZDO = targetZDO,
-            m_methodHash = method.GetStableHashCode(), m_parameters = pkg, Method = method });
-        if (target == Everybody || target == ZDOMan.GetSessionID()) Deliver(ZDOMan.GetSessionID(), method, pkg.GetArray());
+        RoutedRPCData data = new RoutedRPCData { m_msgID = Sent.Count + 1, m_senderPeerID = ZDOMan.GetSessionID(), m_targetPeerID = target,
+            m_targetZDO = targetZDO, m_methodHash = method.GetStableHashCode(), m_parameters = pkg, Method = method };
+        Sent.Add(data);
+        ZPackage envelope = new ZPackage();
+        data.Serialize(envelope);
+        foreach (ZNetPeer peer in ZNet.instance != null ? ZNet.instance.GetPeers() : new List<ZNetPeer>())
+            if (target == Everybody || target == peer.m_uid) peer.m_rpc.Invoke("RoutedRPC", envelope);
+        if (target == Everybody || target == ZDOMan.GetSessionID()) Deliver(ZDOMan.GetSessionID(), data.m_methodHash, new ZPackage(pkg.GetArray()));
     }
 
-    // Hands a call that arrived from a peer to the handler registered for it.
-    public void Deliver(long sender, string method, byte[] data)
+    // Hands a call to the handler registered for it.
+    private void Deliver(long sender, int method, ZPackage parameters)
     {
-        if (_methods.TryGetValue(method.GetStableHashCode(), out Action<long, ZPackage> f)) f(sender, new ZPackage(data));
+        if (_methods.TryGetValue(method, out Action<long, ZPackage> f)) f(sender, parameters);
     }
 }
 
@@ -303,6 +330,7 @@ public class ZNet : MonoBehaviour
     {
         _peers.Add(peer);
         _players.Add(info);
+        ZRoutedRpc.instance?.AddPeer(peer);
         OnNewConnection(peer);
     }
 

@@ -1,5 +1,6 @@
 // Stand-in for the host engine (Unity), which is not served here: vector and rotation math,
-// objects with components, time, and no-op graphics for a batch host. Not the engine's code.
+// objects with components, time, and no-op graphics; the host says whether it has a graphics
+// device. Not the engine's code.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -142,7 +143,8 @@ namespace UnityEngine
 
     public static class Application
     {
-        public static bool isBatchMode => true;
+        // The host says which it is: a headless server, or a player's machine with graphics.
+        public static bool isBatchMode = true;
     }
 
     public static class Debug
@@ -387,11 +389,11 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
+        public static Rendering.GraphicsDeviceType graphicsDeviceType = Rendering.GraphicsDeviceType.Null;
     }
 }
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Null }
+    public enum GraphicsDeviceType { Null, Vulkan }
 }

@@ -18,7 +18,7 @@ public class JobTests
     private static readonly string Folder = Path.Combine(Path.GetTempPath(), "seadragon-tests-" + Guid.NewGuid().ToString("N"));
     private static readonly World Host = World.Start(Folder);
     private static readonly ZNetPeer Ragnar = Host.Join("Ragnar", 7L, new Vector3(500f, 30f, 500f));
-    private static readonly ZNetPeer Bjorn = Host.Join("Bjorn", 8L, new Vector3(3000f, 30f, 3000f), false);
+    private static readonly ZNetPeer Bjorn = Host.Join("Bjorn", 8L, new Vector3(3000f, 30f, 3000f), null);
     private static AdminReply _reply;
 
     static JobTests()
@@ -180,5 +180,37 @@ public class JobTests
         Assert.Contains("не возвращено", Dragon("seized"));
         Assert.Contains(": надгробие test (2 предмета)", Dragon("restore 1"));
         Assert.DoesNotContain("не возвращено", Dragon("seized"));
+    }
+
+    [Fact]
+    public void LossReportFromThePlayersMachineGetsItsGraveSeized()
+    {
+        Fresh();
+        Dragon("revenge Ragnar now");
+        ZDO grave = Host.Loss(Ragnar);
+        Host.Step(1.0);
+        Assert.Null(ZDOMan.instance.GetZDO(grave.m_uid));
+        Assert.Contains("Ragnar (7), 2 предмета, из них наград Event Rewards 1; не возвращено", Dragon("seized"));
+        Assert.Contains("[чат Ping] Ледяная вдова: {dist} · месть", World.Calls(Ragnar.m_rpc.Remote));
+    }
+
+    [Fact]
+    public void ConsecratedRaftGetsAVisitWithOneLineAndItsStrikesCountForNothing()
+    {
+        Fresh();
+        ZNetPeer olaf = Host.Join("Olaf", 9L, new Vector3(560f, 30f, 500f), "Raft");
+        try
+        {
+            Assert.StartsWith("визит", Dragon("flyby Olaf"));
+            Func<string, bool> spoken = c => c.StartsWith("[Center] Ледяная вдова: «");
+            for (int i = 0; i < 30 && !World.Calls(olaf.m_rpc.Remote).Any(spoken); i++) Host.Step(1.0);
+            Assert.Single(World.Calls(olaf.m_rpc.Remote), c => spoken(c));
+            Assert.Contains(World.Calls(Ragnar.m_rpc.Remote), c => c.StartsWith("[чат Normal] Ледяная вдова: "));
+            Assert.Single(Dragons());
+            Host.Hit(olaf, 100f);
+            Host.Step(1.0);
+            Assert.Contains("меток мести нет", Dragon("status"));
+        }
+        finally { ZNet.instance.Disconnect(olaf); }
     }
 }

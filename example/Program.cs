@@ -24,9 +24,12 @@ static class Program
         if (client) Client(world, args.Skip(1));
         else Server(world, args.Length > 0 ? args : new[] { "dragon status" });
         foreach (string shown in Shown.Lines) Console.WriteLine(shown);
-        if (client) foreach (ZDO dragon in World.Dragons())
-            Console.WriteLine($"дракон {dragon.m_uid}: {DragonKeys.ModeOf(dragon)}, {Utils.DistanceXZ(dragon.GetPosition(), world.Local.transform.position):0} м от игрока");
-        if (client) foreach (string call in World.Calls(world.ServerEnd)) Console.WriteLine("→ сервер: " + call);
+        if (client)
+        {
+            foreach (ZDO dragon in World.Dragons())
+                Console.WriteLine($"дракон {dragon.m_uid}: {DragonKeys.ModeOf(dragon)}, {Utils.DistanceXZ(dragon.GetPosition(), world.Local.transform.position):0} м от игрока");
+            foreach (string call in World.Calls(world.ServerEnd)) Console.WriteLine("→ сервер: " + call);
+        }
         else foreach (ZNetPeer peer in ZNet.instance.GetPeers())
             foreach (string call in World.Calls(peer.m_rpc.Remote)) Console.WriteLine("→ " + peer.m_playerName + ": " + call);
     }

@@ -44,7 +44,7 @@ public class JobTests
 
     private static string Dragon(string line) { string text = Ask(Ragnar, "dragon", line).Text; Host.Step(1.0); return text; }
 
-    private static List<ZDO> Dragons() => ZDOMan.instance.All.Where(z => z.GetPrefab() == Prefab.Hash).ToList();
+    private static List<ZDO> Dragons() => World.Dragons();
 
     // Centre and corner messages sent to the players, as the game's HUD would show them.
     private static List<string> Messages() => ZRoutedRpc.instance.Sent.Where(c => c.Method == "ShowMessage")

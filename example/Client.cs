@@ -3,6 +3,7 @@
 // Karve with a few things, and what the game and the server hand over: the server's revenge
 // confirmation, a dragon handed to this client, frames of its AI, strikes and bites, the server's
 // leave order and a ping arriving in chat.
+using System.Linq;
 using Elralix.Pings;
 using SeaDragon;
 using SeaDragon.Core;
@@ -78,7 +79,7 @@ public sealed partial class World
     {
         ZPackage pkg = new ZPackage();
         pkg.Write(DragonKeys.RevengeRpcVersion);
-        pkg.Write(Dragons().Count > 0 ? Dragons()[0].m_uid : ZDOID.None);
+        pkg.Write(Dragons().FirstOrDefault()?.m_uid ?? ZDOID.None);
         pkg.Write(LocalId);
         ServerEnd.Invoke(DragonKeys.RevengeRpc, pkg);
     }

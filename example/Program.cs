@@ -2,7 +2,7 @@
 // one player at sea on a Karve, the plug-in loaded as the loader does it, and each line handed over
 // as the host would: "dragon <verb> ..." through the command file, "hit <damage> [player]" as a
 // player's strike on the dragon, "raft <player>" as a player joining on a consecrated raft, "loss"
-// as Ragnar's machine reporting his death to the revenge dragon, "wait <seconds>" as time passing.
+// as Ragnar's death to the revenge dragon and his machine's report, "wait <seconds>" as time passing.
 // The client (Client.cs), after the word "client": Ragnar's own machine, with lines for what the
 // server and the game hand over: "confirm", "revenge|flyby <metres>", "ai <frames>",
 // "strike <damage>", "bite <damage>", "leave", "ping <metres> <text>", "wait <seconds>".

@@ -118,12 +118,14 @@ public sealed partial class World
 
     private static Character Instance(ZDO zdo) => ZNetScene.instance.FindInstance(zdo)?.GetComponent<Character>();
 
-    // The player's own machine lost their things to the live revenge dragon: the tombstone it
-    // marked for the server arrives with the world, and the machine sends its loss report.
+    // The player died to the live revenge dragon: their machine marks the character dead and the
+    // things lost, the tombstone it marked for the server arrives with the world, and the machine
+    // sends its loss report.
     public ZDO Loss(ZNetPeer peer)
     {
         ZDOID dragon = Dragons().FirstOrDefault()?.m_uid ?? ZDOID.None;
         ZDO character = ZDOMan.instance.GetZDO(peer.m_characterID);
+        character.Set(ZDOVars.s_dead, true);
         long id = character.GetLong(ZDOVars.s_playerID), now = ZNet.instance.GetTime().Ticks;
         Inventory bag = new Inventory("Grave", 8, 4);
         foreach (ItemDrop.ItemData item in Kit()) bag.AddItem(item);

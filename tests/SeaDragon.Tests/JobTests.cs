@@ -161,7 +161,7 @@ public class JobTests
     {
         Fresh();
         Dragon("revenge Ragnar now");
-        Character(Ragnar).Set(ZDOVars.s_dead, true);
+        Host.Loss(Ragnar);
         for (int i = 0; i < 3; i++) Host.Step(1.0);
         Assert.Equal(DragonMode.Leaving, DragonKeys.ModeOf(Dragons().Single()));
         Assert.Contains(Messages(), m => m.StartsWith("Ледяная вдова улетает: "));
@@ -179,7 +179,7 @@ public class JobTests
         Dragon("restore 9");
         Assert.Contains("не возвращено", Dragon("seized"));
         Assert.Contains(": надгробие test (2 предмета)", Dragon("restore 1"));
-        Assert.DoesNotContain("не возвращено", Dragon("seized"));
+        Assert.Contains("уже возвращено", Dragon("restore 1"));
     }
 
     [Fact]

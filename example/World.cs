@@ -32,7 +32,7 @@ public sealed partial class World
         Paths.ConfigPath = Path.Combine(folder, "config");
         Directory.CreateDirectory(Paths.ConfigPath);
         // The dragon is off by default; the server owner switches it on in the settings file.
-        File.WriteAllText(Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg"), "[General]\nEnabled = true\n[Rewards]\nMinFightSeconds = 0\n");
+        File.WriteAllText(Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg"), "[General]\nEnabled = true\n[Rewards]\nMinFightSeconds = 0\nRewardPool = PearlOfTheDeep, WidowScale, TideRing, FrostCloak, StormHorn\n");
         new ZDOMan(server ? ServerUid : LocalUid);
         new ZRoutedRpc(server);
         ZNet.Start(server, "Example", new[] { "Ragnar" });

@@ -135,6 +135,7 @@ public class JobTests
     public void RevengeDragonKilledStepByStepIsAVictoryInTheChronicle()
     {
         Fresh();
+        EventRewards.ExternalRewards.Queued.Clear();
         Assert.StartsWith("месть revenge:", Dragon("revenge Ragnar now"));
         for (int i = 0; i < 30; i++) Host.Step(1.0);
         for (int i = 0; i < 3; i++) { Host.Hit(Ragnar, 1000f); Host.Step(1.0); }
@@ -142,6 +143,9 @@ public class JobTests
         Assert.Contains(Messages(), m => m.StartsWith("Месть отражена"));
         string chronicle = Elralix.Chronicle.ChronicleFile.PathFor(BepInEx.Paths.ConfigPath, "Example");
         Assert.Contains(Elralix.Chronicle.ChronicleFile.Read(chronicle, out _), e => e.Result == "victory" && e.Players.Any(p => p.Name == "Ragnar"));
+        List<string> cards = EventRewards.ExternalRewards.Queued[7L];
+        Assert.Equal(DragonConfig.RewardCount.Value, cards.Count);
+        Assert.Subset(DragonRules.Pool(DragonConfig.RewardPool.Value).ToHashSet(), cards.ToHashSet());
     }
 
     [Fact]

@@ -110,6 +110,8 @@ public class JobTests
         float before = Utils.DistanceXZ(dragon.GetPosition(), Character(Ragnar).GetPosition());
         for (int i = 0; i < 5; i++) Host.Step(1.0);
         Assert.True(Utils.DistanceXZ(dragon.GetPosition(), Character(Ragnar).GetPosition()) < before);
+        for (int i = 0; i < 60 && Dragons().Any(); i++) Host.Step(1.0);
+        Assert.Empty(Dragons());
         Fresh();
         Assert.Equal("нужно: dragon test <x> <z>", Dragon("test 5"));
         Assert.Contains("«Bjorn» не в игре или не на", Dragon("flyby Bjorn"));

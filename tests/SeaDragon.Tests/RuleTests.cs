@@ -318,7 +318,7 @@ public class FlightPlanTests
     [InlineData(DragonMode.Revenge, 0, 300, false)]
     [InlineData(DragonMode.Leaving, 0, 235, true)]
     [InlineData(DragonMode.Leaving, 0, 234, false)]
-    [InlineData(DragonMode.Revenge, 1, 185, true)]
+    [InlineData(DragonMode.Flyby, 1, 185, true)]
     public void DoneOnlyWhenLeavingNearALimit(DragonMode mode, int phase, double x, bool want) =>
         Assert.Equal(want, FlightPlan.Done(mode, phase, new Vec(x, 0, 0), new Vec(0, 0, 0), new Vec(200, 0, 0), N));
 

@@ -71,14 +71,14 @@ namespace SeaDragon.Core
 
         public static Vec Target(DragonMode mode, int phase, Vec anchor, Vec exit, FlightNumbers n)
         {
-            // Only revenge phase 0 heads above the anchor; every other mode and phase heads for
+            // Only flyby phase 0 heads above the anchor; every other mode and phase heads for
             // the exit.
-            return mode == DragonMode.Revenge && phase == 0 ? Above(anchor, n) : exit;
+            return mode == DragonMode.Flyby && phase == 0 ? Above(anchor, n) : exit;
         }
 
         public static bool Done(DragonMode mode, int phase, Vec pos, Vec anchor, Vec exit, FlightNumbers n)
         {
-            bool leaving = mode == DragonMode.Leaving || (mode == DragonMode.Revenge && phase == 1);
+            bool leaving = mode == DragonMode.Leaving || (mode == DragonMode.Flyby && phase == 1);
             // A leaving flight is done within 15 m of either limit: far from the anchor or near
             // the exit. Other modes never finish here.
             return leaving && (Vec.DistXZ(pos, anchor) >= n.LeaveDistance - 15 || Vec.DistXZ(pos, exit) <= 15);

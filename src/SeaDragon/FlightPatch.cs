@@ -34,7 +34,7 @@ namespace SeaDragon
                 if (zdo == null || !tag.View.IsOwner() || tag.Character.IsDead()) return true;
                 var mode = DragonKeys.ModeOf(zdo);
                 var pos = __instance.transform.position;
-                var cfg = DragonConfig.Flight();
+                var cfg = DragonConfig.FlightFor(zdo);
 
                 if (mode == DragonMode.Revenge)
                 {

@@ -93,6 +93,15 @@ public class ClientJobTests
     }
 
     [Fact]
+    public void OwnedRaftVisitTurnsOnlyWithinTheVisitRadius()
+    {
+        ZDO dragon = Hand(DragonMode.Flyby, 10f);
+        dragon.Set(DragonKeys.Visit, 1);
+        Client.Frames(1);
+        Assert.Equal(0, dragon.GetInt(DragonKeys.Phase));
+    }
+
+    [Fact]
     public void KilledRevengeDragonIsReportedToTheServerAndDropsItsLoot()
     {
         ZDO dragon = Hand(DragonMode.Revenge, 60f);

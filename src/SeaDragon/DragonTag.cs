@@ -67,6 +67,8 @@ namespace SeaDragon
         private void OnDamaged(float damage, Character attacker)
         {
             // Only damage from a player counts. Hits from other creatures never make it leave.
+            // Nor do hits from a consecrated raft while raft visits are on (the Raft Visits setting).
+            if (attacker != null && DragonConfig.Visits.Value && Boats.RaftUnder(attacker.transform.position) != null) return;
             if (attacker != null && attacker.IsPlayer()) Struck(attacker);
         }
 

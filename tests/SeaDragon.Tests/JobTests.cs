@@ -215,6 +215,7 @@ public class JobTests
             Assert.Single(Dragons());
             Host.Hit(olaf, 100f);
             Host.Step(1.0);
+            Assert.Equal(DragonMode.Flyby, DragonKeys.ModeOf(Dragons().Single()));
             Assert.Contains("меток мести нет", Dragon("status"));
         }
         finally { ZNet.instance.Disconnect(olaf); }

@@ -22,7 +22,7 @@ namespace SeaDragon
     /// Each entry is null until Bind runs. The members below read the entries' Value on every call,
     /// so an edited value takes effect on the next call.
     /// </summary>
-    internal static partial class DragonConfig
+    internal static class DragonConfig
     {
         internal static ConfigEntry<bool> Enabled;
         internal static ConfigEntry<float> Health;
@@ -83,6 +83,10 @@ namespace SeaDragon
             return cfg.Bind(section, key, value, new ConfigDescription(text, new AcceptableValueRange<float>(min, max)));
         }
 
+        /// <summary>
+        /// Binds every setting. Flight-shape, health, drop and inventory-loss entries carry
+        /// IsAdminOnly. Timing, chance and reward-check entries are bound without it.
+        /// </summary>
         internal static void Bind(ConfigFile cfg)
         {
             // Bound without a ConfigDescription, so unlike the Dragon entries it carries no

@@ -129,7 +129,7 @@ namespace Elralix.Admin
                 if (prober == null || !prober.IsReady()) return;
                 LogThrottled(rpc, "Админ-канал: неверный запрос от " + AdminProtocol.ForLog(prober.m_playerName) + ": "
                                   + AdminProtocol.ForLog(e.Message));
-                reply = new AdminReply(4, "неверный запрос");
+                reply = new AdminReply(AdminProtocol.Invalid, "неверный запрос");
             }
             if (reply == null) return;  // подключение не готово — ответа нет
             var answer = new ZPackage();
@@ -177,7 +177,7 @@ namespace Elralix.Admin
             if (fellOff || !ZNet.instance.IsAdmin(sender.m_socket.GetHostName()))
             {
                 LogThrottled(rpc, "Админ-канал: отказано " + name + " (" + host + "): " + shown);
-                return new AdminReply(1,
+                return new AdminReply(AdminProtocol.Denied,
                     fellOff ? "отказано: персонаж не в мире (ещё не вошёл или погиб)"
                             : "отказано: нужны права администратора");
             }

@@ -34,7 +34,7 @@ namespace SeaDragon
                 ZPackage pkg = new ZPackage();
                 // Layout: 1, uid, health, cheated flag, count, names. The reader must read them in
                 // this order.
-                pkg.Write(1);
+                pkg.Write(DragonKeys.DeathRpcVersion);
                 pkg.Write(zdo.m_uid);
                 pkg.Write(__instance.GetHealth());
                 // Only the value 2 of s_cheated is sent as true.

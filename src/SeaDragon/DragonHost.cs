@@ -1514,7 +1514,7 @@ namespace SeaDragon
         {
             ZPackage pkg = new ZPackage();
             // The package layout is: version 1, then the dragon id, then the target player id.
-            pkg.Write(1);
+            pkg.Write(DragonKeys.RevengeRpcVersion);
             pkg.Write(dragon);
             pkg.Write(target);
             peer.m_rpc.Invoke("ElralixSeaDragon_Revenge", pkg);

@@ -100,7 +100,7 @@ namespace Elralix.Admin
             string current = AppDomain.CurrentDomain.GetData(ownerKey) as string;
             if (current == null)
             {
-                AppDomain.CurrentDomain.SetData(ownerKey, (object)assembly);
+                AppDomain.CurrentDomain.SetData(ownerKey, assembly);
                 return true;
             }
             return current == assembly;

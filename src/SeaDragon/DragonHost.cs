@@ -611,11 +611,11 @@ namespace SeaDragon
             }
 
             FlightNumbers flight = DragonConfig.FlightFor(zdo);
-            Vec at = DragonKeys.V(pos);
-            Vec anchor = DragonKeys.V(DragonKeys.AnchorOf(zdo));
+            Vec at = DragonKeys.ToVec(pos);
+            Vec anchor = DragonKeys.ToVec(DragonKeys.AnchorOf(zdo));
             // The exit point saved on the object. The current position is the fallback when none
             // is stored.
-            Vec harbour = DragonKeys.V(zdo.GetVec3(DragonKeys.Exit, pos));
+            Vec harbour = DragonKeys.ToVec(zdo.GetVec3(DragonKeys.Exit, pos));
 
             // Визит к освящённому плоту: заметил — поёт, один раз в полёте.
             if (RaftRules.ShouldSpeak(a.Visit, a.Spoke, mode, zdo.GetInt(DragonKeys.Phase, 0),
@@ -792,7 +792,7 @@ namespace SeaDragon
 
             FlightNumbers flight = DragonConfig.FlightFor(zdo);
             Vector3 position = zdo.GetPosition();
-            var at = DragonKeys.V(position);
+            var at = DragonKeys.ToVec(position);
             DragonMode mode = DragonKeys.ModeOf(zdo);
 
             Vec goal;
@@ -814,11 +814,11 @@ namespace SeaDragon
                     return; // встал над обидчиком
                 }
 
-                goal = FlightPlan.Above(DragonKeys.V(wpos), flight);
+                goal = FlightPlan.Above(DragonKeys.ToVec(wpos), flight);
             }
             else
             {
-                Vec anchor = DragonKeys.V(DragonKeys.AnchorOf(zdo));
+                Vec anchor = DragonKeys.ToVec(DragonKeys.AnchorOf(zdo));
                 int phase = zdo.GetInt(DragonKeys.Phase, 0);
                 // A flyby that has passed its anchor goes to phase 1 once. The exit is computed
                 // from its start point, the anchor and the current position, and stored for Target
@@ -827,12 +827,12 @@ namespace SeaDragon
                 {
                     phase = 1;
                     zdo.Set(DragonKeys.Phase, 1, false);
-                    zdo.Set(DragonKeys.Exit, DragonKeys.U(FlightPlan.Exit(DragonKeys.V(
+                    zdo.Set(DragonKeys.Exit, DragonKeys.ToVector3(FlightPlan.Exit(DragonKeys.ToVec(
                         zdo.GetVec3(DragonKeys.Start, position)), anchor, at, flight)));
                 }
 
                 goal = FlightPlan.Target(mode, phase, anchor,
-                    DragonKeys.V(zdo.GetVec3(DragonKeys.Exit, position)), flight);
+                    DragonKeys.ToVec(zdo.GetVec3(DragonKeys.Exit, position)), flight);
             }
 
             // The dragon moves from its position toward the goal at GlideSpeed for this step.
@@ -844,7 +844,7 @@ namespace SeaDragon
                 zdo.SetRotation(Quaternion.Euler(0f, (float)FlightPlan.Yaw(at, moved), 0f));
             }
 
-            zdo.SetPosition(DragonKeys.U(moved));
+            zdo.SetPosition(DragonKeys.ToVector3(moved));
         }
 
         /// <summary>
@@ -1578,8 +1578,8 @@ namespace SeaDragon
             // Builds a new dragon facing lookAt, with health, spawn time, mode, phase 0, start
             // point and tag set on the object.
             ZDO zdo = NewZdo(pos, Prefab.Hash, "ElralixSeaDragon");
-            zdo.SetRotation(Quaternion.Euler(0f, (float)FlightPlan.Yaw(DragonKeys.V(pos),
-                DragonKeys.V(lookAt)), 0f));
+            zdo.SetRotation(Quaternion.Euler(0f, (float)FlightPlan.Yaw(DragonKeys.ToVec(pos),
+                DragonKeys.ToVec(lookAt)), 0f));
             zdo.Set(ZDOVars.s_level, 1, false);
 
             float health = DragonConfig.Health.Value;
@@ -1618,13 +1618,13 @@ namespace SeaDragon
             FlightNumbers flight = visit ? DragonConfig.VisitFlight() : DragonConfig.Flight();
 
             Vector3 anchorPos = testAnchor.HasValue ? testAnchor.Value : hull.GetPosition();
-            Vec anchor = DragonKeys.V(anchorPos);
+            Vec anchor = DragonKeys.ToVec(anchorPos);
             // The start point lies at a random angle, ApproachDistance from the anchor.
             Vec spawn = FlightPlan.StartPoint(anchor,
                 Rng.NextDouble() * 2.0 * Math.PI, DragonConfig.ApproachDistance.Value, flight);
             string tag = NewTag(visit ? "visit" : "flyby", now);
 
-            ZDO zdo = Create(DragonKeys.U(spawn), anchorPos, DragonMode.Flyby, tag);
+            ZDO zdo = Create(DragonKeys.ToVector3(spawn), anchorPos, DragonMode.Flyby, tag);
             zdo.Set(DragonKeys.Anchor, anchorPos);
             if (hull != null)
             {
@@ -1641,7 +1641,7 @@ namespace SeaDragon
 
             // The first exit uses the spawn point for both the start and the current position.
             // Glide recomputes it when phase 1 begins.
-            zdo.Set(DragonKeys.Exit, DragonKeys.U(FlightPlan.Exit(spawn, anchor, spawn, flight)));
+            zdo.Set(DragonKeys.Exit, DragonKeys.ToVector3(FlightPlan.Exit(spawn, anchor, spawn, flight)));
 
             _active = new Active
             {
@@ -1721,11 +1721,11 @@ namespace SeaDragon
             var flight = DragonConfig.Flight();
             // The revenge dragon starts SpawnDistance from the player, at a random angle, using
             // the normal flight numbers.
-            var spawn = FlightPlan.StartPoint(DragonKeys.V(p.Pos),
+            var spawn = FlightPlan.StartPoint(DragonKeys.ToVec(p.Pos),
                 Rng.NextDouble() * 2.0 * Math.PI, DragonConfig.SpawnDistance.Value, flight);
             string tag = NewTag("revenge", now);
 
-            ZDO zdo = Create(DragonKeys.U(spawn), p.Pos, DragonMode.Revenge, tag);
+            ZDO zdo = Create(DragonKeys.ToVector3(spawn), p.Pos, DragonMode.Revenge, tag);
             zdo.Set(DragonKeys.Anchor, p.Pos);
             zdo.Set(DragonKeys.Target, p.Id);
             zdo.Set(ZDOVars.s_aggravated, true);

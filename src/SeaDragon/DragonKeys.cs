@@ -61,10 +61,10 @@ namespace SeaDragon
         }
 
         /// <summary>
-        /// U narrows double to float, so round trips through Core.Vec can lose precision.
+        /// ToVector3 narrows double to float, so round trips through Core.Vec can lose precision.
         /// </summary>
-        internal static Core.Vec V(Vector3 v) => new Core.Vec(v.x, v.y, v.z);
-        internal static Vector3 U(Core.Vec v) => new Vector3((float)v.X, (float)v.Y, (float)v.Z);
+        internal static Core.Vec ToVec(Vector3 v) => new Core.Vec(v.x, v.y, v.z);
+        internal static Vector3 ToVector3(Core.Vec v) => new Vector3((float)v.X, (float)v.Y, (float)v.Z);
 
         // Просьба к владельцу: дракон улетает.
         internal const string LeaveRpc = "ElralixSeaDragon_Leave";
@@ -92,12 +92,12 @@ namespace SeaDragon
             // An already leaving dragon keeps its first exit point, so repeated hits never
             // redirect it.
             if (ModeOf(zdo) == DragonMode.Leaving) return;
-            var exit = FlightPlan.Flee(V(pos), V(away), DragonConfig.Flight());
+            var exit = FlightPlan.Flee(ToVec(pos), ToVec(away), DragonConfig.Flight());
             // Mode, phase and exit are written together, so the flight patch never sees Leaving
             // without an exit.
             zdo.Set(Mode, (int)DragonMode.Leaving);
             zdo.Set(Phase, (int)FlightPhase.Departing);
-            zdo.Set(Exit, U(exit));
+            zdo.Set(Exit, ToVector3(exit));
         }
     }
 }

@@ -64,10 +64,10 @@ namespace SeaDragon
                     return true; // дальше обычный UpdateAI
                 }
 
-                var station = DragonKeys.V(DragonKeys.AnchorOf(zdo));
+                var station = DragonKeys.ToVec(DragonKeys.AnchorOf(zdo));
                 int phase = zdo.GetInt(DragonKeys.Phase);
 
-                var at = DragonKeys.V(pos);
+                var at = DragonKeys.ToVec(pos);
                 // Only a Flyby still on approach switches once past the station. The exit is fixed
                 // in the ZDO, so a new owner keeps the same course.
                 if (mode == DragonMode.Flyby && phase == (int)FlightPhase.Approach && FlightPlan.Passed(at, station, cfg))
@@ -75,12 +75,12 @@ namespace SeaDragon
                     phase = (int)FlightPhase.Departing;
                     zdo.Set(DragonKeys.Phase, (int)FlightPhase.Departing);
                     // A missing start point falls back to the current position.
-                    zdo.Set(DragonKeys.Exit, DragonKeys.U(FlightPlan.Exit(DragonKeys.V(zdo.GetVec3(DragonKeys.Start, pos)), station, at, cfg)));
+                    zdo.Set(DragonKeys.Exit, DragonKeys.ToVector3(FlightPlan.Exit(DragonKeys.ToVec(zdo.GetVec3(DragonKeys.Start, pos)), station, at, cfg)));
                 }
 
-                var exit = DragonKeys.V(zdo.GetVec3(DragonKeys.Exit, pos));
+                var exit = DragonKeys.ToVec(zdo.GetVec3(DragonKeys.Exit, pos));
 
-                var target = DragonKeys.U(FlightPlan.Target(mode, phase, station, exit, cfg));
+                var target = DragonKeys.ToVector3(FlightPlan.Target(mode, phase, station, exit, cfg));
                 // Targets are cleared so vanilla AI holds no target during the flight.
                 TargetCreature(__instance) = null;
                 TargetStatic(__instance) = null;

@@ -615,7 +615,7 @@ namespace SeaDragon
             Vec anchor = DragonKeys.ToVec(DragonKeys.AnchorOf(zdo));
             // The exit point saved on the object. The current position is the fallback when none
             // is stored.
-            Vec harbour = DragonKeys.ToVec(zdo.GetVec3(DragonKeys.Exit, pos));
+            Vec exit = DragonKeys.ToVec(zdo.GetVec3(DragonKeys.Exit, pos));
 
             // Визит к освящённому плоту: заметил — поёт, один раз в полёте.
             if (RaftRules.ShouldSpeak(a.Visit, a.Spoke, mode, zdo.GetInt(DragonKeys.Phase, 0),
@@ -628,7 +628,7 @@ namespace SeaDragon
 
             // FlightPlan decides from mode, phase and the three points whether the flight is over.
             // The log reports the XZ distance to the anchor.
-            if (FlightPlan.Done(mode, zdo.GetInt(DragonKeys.Phase, 0), at, anchor, harbour, flight))
+            if (FlightPlan.Done(mode, zdo.GetInt(DragonKeys.Phase, 0), at, anchor, exit, flight))
             {
                 End(zdo, string.Format("улетел ({0:0} м от корабля)", Vec.DistXZ(at, anchor)));
                 return;
@@ -800,21 +800,21 @@ namespace SeaDragon
             {
                 // A revenge dragon follows the offender's character. If that character is not
                 // found, the dragon holds still this step.
-                ZDO witch = OffenderCharacter(a.TargetId);
-                if (witch == null)
+                ZDO offender = OffenderCharacter(a.TargetId);
+                if (offender == null)
                 {
                     return;
                 }
 
-                Vector3 wpos = witch.GetPosition();
+                Vector3 offenderPos = offender.GetPosition();
                 // Inside EngageDistance on the XZ plane the dragon stops moving and stays over the
                 // offender.
-                if (Utils.DistanceXZ(wpos, position) <= DragonConfig.EngageDistance.Value)
+                if (Utils.DistanceXZ(offenderPos, position) <= DragonConfig.EngageDistance.Value)
                 {
                     return; // встал над обидчиком
                 }
 
-                goal = FlightPlan.Above(DragonKeys.ToVec(wpos), flight);
+                goal = FlightPlan.Above(DragonKeys.ToVec(offenderPos), flight);
             }
             else
             {
@@ -1337,8 +1337,8 @@ namespace SeaDragon
                 if (peer == null) return;
                 // The reporter's player id is read from their character ZDO, and is 0 when there
                 // is none.
-                ZDO charge = peer.m_characterID.IsNone() ? null : ZDOMan.instance.GetZDO(peer.m_characterID);
-                OnLossReport(peer.m_playerName ?? "?", charge != null ? charge.GetLong(ZDOVars.s_playerID, 0L) : 0L, pkg);
+                ZDO character = peer.m_characterID.IsNone() ? null : ZDOMan.instance.GetZDO(peer.m_characterID);
+                OnLossReport(peer.m_playerName ?? "?", character != null ? character.GetLong(ZDOVars.s_playerID, 0L) : 0L, pkg);
             }
             catch (Exception e)
             {
@@ -1361,10 +1361,10 @@ namespace SeaDragon
                 return;
             }
 
-            ZDOID grave = pkg.ReadZDOID();
+            ZDOID dragon = pkg.ReadZDOID();
             int gear = System.Math.Max(0, pkg.ReadInt());
             int skills = System.Math.Max(0, pkg.ReadInt());
-            string doubt = RevengeDoubt(Loss.Ref(grave), playerId);
+            string doubt = RevengeDoubt(Loss.Ref(dragon), playerId);
 
             if (version == 1)
             {

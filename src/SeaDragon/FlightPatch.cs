@@ -64,23 +64,23 @@ namespace SeaDragon
                     return true; // дальше обычный UpdateAI
                 }
 
-                var station = DragonKeys.ToVec(DragonKeys.AnchorOf(zdo));
+                var anchor = DragonKeys.ToVec(DragonKeys.AnchorOf(zdo));
                 int phase = zdo.GetInt(DragonKeys.Phase);
 
                 var at = DragonKeys.ToVec(pos);
-                // Only a Flyby still on approach switches once past the station. The exit is fixed
+                // Only a Flyby still on approach switches once past the anchor. The exit is fixed
                 // in the ZDO, so a new owner keeps the same course.
-                if (mode == DragonMode.Flyby && phase == (int)FlightPhase.Approach && FlightPlan.Passed(at, station, cfg))
+                if (mode == DragonMode.Flyby && phase == (int)FlightPhase.Approach && FlightPlan.Passed(at, anchor, cfg))
                 {
                     phase = (int)FlightPhase.Departing;
                     zdo.Set(DragonKeys.Phase, (int)FlightPhase.Departing);
                     // A missing start point falls back to the current position.
-                    zdo.Set(DragonKeys.Exit, DragonKeys.ToVector3(FlightPlan.Exit(DragonKeys.ToVec(zdo.GetVec3(DragonKeys.Start, pos)), station, at, cfg)));
+                    zdo.Set(DragonKeys.Exit, DragonKeys.ToVector3(FlightPlan.Exit(DragonKeys.ToVec(zdo.GetVec3(DragonKeys.Start, pos)), anchor, at, cfg)));
                 }
 
                 var exit = DragonKeys.ToVec(zdo.GetVec3(DragonKeys.Exit, pos));
 
-                var target = DragonKeys.ToVector3(FlightPlan.Target(mode, phase, station, exit, cfg));
+                var target = DragonKeys.ToVector3(FlightPlan.Target(mode, phase, anchor, exit, cfg));
                 // Targets are cleared so vanilla AI holds no target during the flight.
                 TargetCreature(__instance) = null;
                 TargetStatic(__instance) = null;

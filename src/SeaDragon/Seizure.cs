@@ -300,11 +300,11 @@ namespace SeaDragon
             // read.
             bool force = rest.RemoveAll(a => a.ToLowerInvariant() == "force") > 0;
             if (rest.Count == 0) return "нужно: dragon restore <номер|id> [x z] [force] (номера — dragon seized)";
-            string ref_;
-            // On success, ref_ is unused and the returned value is the record id. On failure, path
-            // is null and ref_ holds the message to show.
-            string path = SeizeRules.Find(Ids(), rest[0], out ref_);
-            if (path == null) return ref_;
+            string refusal;
+            // On success, refusal is unused and the returned value is the record id. On failure, path
+            // is null and refusal holds the message to show.
+            string path = SeizeRules.Find(Ids(), rest[0], out refusal);
+            if (path == null) return refusal;
             SeizedRecord record = Load(path);
             // A record that was already restored is only restored again with force, and the
             // Restored field is overwritten.

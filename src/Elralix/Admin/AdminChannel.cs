@@ -124,10 +124,10 @@ namespace Elralix.Admin
             catch (Exception e)
             {
                 // на испорченный запрос отвечаем только готовому подключению
-                ZNetPeer prober = ZNet.instance.GetPeers().Find(p => p.m_rpc == rpc);
+                ZNetPeer sender = ZNet.instance.GetPeers().Find(p => p.m_rpc == rpc);
                 // A malformed request from a connection that is gone or not ready gets no reply.
-                if (prober == null || !prober.IsReady()) return;
-                LogThrottled(rpc, "Админ-канал: неверный запрос от " + AdminProtocol.ForLog(prober.m_playerName) + ": "
+                if (sender == null || !sender.IsReady()) return;
+                LogThrottled(rpc, "Админ-канал: неверный запрос от " + AdminProtocol.ForLog(sender.m_playerName) + ": "
                                   + AdminProtocol.ForLog(e.Message));
                 reply = new AdminReply(AdminProtocol.Invalid, "неверный запрос");
             }

@@ -29,9 +29,9 @@ namespace Elralix.Deeds
                 object held = AppDomain.CurrentDomain.GetData(Key);
                 if (held == null)
                 {
-                    var born = new Dictionary<string, Action<string, string, int, string, long[], string[]>>(StringComparer.Ordinal);
-                    AppDomain.CurrentDomain.SetData(Key, born);
-                    return born;
+                    var table = new Dictionary<string, Action<string, string, int, string, long[], string[]>>(StringComparer.Ordinal);
+                    AppDomain.CurrentDomain.SetData(Key, table);
+                    return table;
                 }
                 // Data of another type under the key throws. Subscribe and Unsubscribe turn that
                 // into false, and Publish turns it into a log line and 0.

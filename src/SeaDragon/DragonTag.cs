@@ -67,8 +67,10 @@ namespace SeaDragon
         private void OnDamaged(float damage, Character attacker)
         {
             // Only damage from a player counts. Hits from other creatures never make it leave.
-            // Nor do hits from a consecrated raft while raft visits are on (the Raft Visits setting).
-            if (attacker != null && DragonConfig.Visits.Value && Boats.RaftUnder(attacker.transform.position) != null) return;
+            // Nor does a player's hit from a consecrated raft, by the rule the server counts strikes
+            // with; the dragon is peaceful, as Struck moves only a flyby.
+            if (attacker != null && attacker.IsPlayer() && RaftRules.IgnoredStrike(DragonConfig.Visits.Value, true, true,
+                Boats.RaftUnder(attacker.transform.position) != null)) return;
             if (attacker != null && attacker.IsPlayer()) Struck(attacker);
         }
 
